@@ -13,9 +13,9 @@ namespace AvayaOneXAgentProxy.ComInterop;
 public sealed class AvayaComClient : IAvayaComClient
 {
     // Avaya One-X Agent CLSID
-    private static readonly Guid AvayaClsid = new("DBF9752A-B1DA-40D4-9C8D-C7CC9D4196E1");
+    private static readonly Guid AvayaClsid = new(AvayaComGuids.AvayaHeadsetInterfaceClsid);
     // IAvayaHeadsetInterfaceEvents IID
-    private static readonly Guid EventsIid = new("07088456-70F9-443E-B960-E5016F644E7B");
+    private static readonly Guid EventsIid = new(AvayaComGuids.IAvayaHeadsetInterfaceEventsIid);
 
     /// <summary>
     /// Fields below are touched from the thread that calls Attach, Detach and the commands; only
