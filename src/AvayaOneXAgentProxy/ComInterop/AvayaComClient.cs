@@ -121,7 +121,7 @@ public sealed class AvayaComClient : IAvayaComClient
             _avayaInterface.Register();
 
             // Only set after Register succeeds; a failure in any earlier step leaves the client
-            // detached and releases the COM object.
+            // detached, unadvises the sink and releases the COM object.
             _isAttached = true;
             _logger.LogInformation("Successfully attached to Avaya One-X Agent COM object");
             ConnectionChanged?.Invoke(true);
@@ -130,12 +130,14 @@ public sealed class AvayaComClient : IAvayaComClient
         catch (COMException ex)
         {
             _logger.LogError(ex, "COM error attaching to Avaya One-X Agent (HRESULT: 0x{HResult:X8})", ex.HResult);
+            UnsubscribeFromEvents();
             CleanupComResources();
             return false;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error attaching to Avaya One-X Agent");
+            UnsubscribeFromEvents();
             CleanupComResources();
             return false;
         }
