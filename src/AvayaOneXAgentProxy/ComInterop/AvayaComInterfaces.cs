@@ -7,7 +7,7 @@ namespace AvayaOneXAgentProxy.ComInterop;
 /// Mirrors the Avaya One-X Agent HeadsetInterfaceLib typelib.
 /// </summary>
 [ComImport]
-[Guid("99CA6755-3502-4CDF-ACAF-2260D144ABC9")]
+[Guid(AvayaComGuids.IAvayaHeadsetInterfaceIid)]
 [InterfaceType(ComInterfaceType.InterfaceIsDual)]
 public interface IAvayaHeadsetInterface
 {
@@ -67,7 +67,7 @@ public interface IAvayaHeadsetInterface
 /// Defines the event sink callback interface that Avaya calls with call state changes.
 /// </summary>
 [ComVisible(true)]
-[Guid("07088456-70F9-443E-B960-E5016F644E7B")]
+[Guid(AvayaComGuids.IAvayaHeadsetInterfaceEventsIid)]
 [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 public interface IAvayaHeadsetInterfaceEvents
 {

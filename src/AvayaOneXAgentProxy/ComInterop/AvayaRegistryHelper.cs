@@ -14,8 +14,8 @@ public sealed class AvayaRegistryHelper : IAvayaRegistryHelper
     /// <summary>
     /// Used only when the OS is not 64-bit; on 64-bit the Wow6432Node path is chosen.
     /// </summary>
-    private const string ComClsidPath32 = @"Software\Classes\CLSID\{DBF9752A-B1DA-40D4-9C8D-C7CC9D4196E1}\InprocServer32";
-    private const string ComClsidPathWow64 = @"Software\Classes\Wow6432Node\CLSID\{DBF9752A-B1DA-40D4-9C8D-C7CC9D4196E1}\InprocServer32";
+    private const string ComClsidPath32 = @"Software\Classes\CLSID\{" + AvayaComGuids.AvayaHeadsetInterfaceClsid + @"}\InprocServer32";
+    private const string ComClsidPathWow64 = @"Software\Classes\Wow6432Node\CLSID\{" + AvayaComGuids.AvayaHeadsetInterfaceClsid + @"}\InprocServer32";
     private const string ThreadingModelValue = "ThreadingModel";
     private const string ApartmentModel = "Apartment";
 
