@@ -347,7 +347,7 @@ public sealed class AvayaComClient : IAvayaComClient
         {
             // A true flag is consumed once: the remote event is dropped and the entry removed, so
             // a later local session with that callId is reported.
-            if (_remoteSessionMap.TryGetValue(callId, out var b) && b)
+            if (_remoteSessionMap.TryGetValue(callId, out var isRemote) && isRemote)
             {
                 _remoteSessionMap.Remove(callId);
                 return;
@@ -367,7 +367,7 @@ public sealed class AvayaComClient : IAvayaComClient
     {
         lock (_mapLock)
         {
-            if (_remoteIncomingSessionMap.TryGetValue(callId, out var b) && b)
+            if (_remoteIncomingSessionMap.TryGetValue(callId, out var isRemote) && isRemote)
             {
                 _remoteIncomingSessionMap.Remove(callId);
                 return;

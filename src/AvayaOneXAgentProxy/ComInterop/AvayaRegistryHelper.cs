@@ -65,8 +65,7 @@ public sealed class AvayaRegistryHelper : IAvayaRegistryHelper
 
     private bool IsThreadingModelSet()
     {
-        var is64Bit = Environment.Is64BitOperatingSystem;
-        var path = is64Bit ? ComClsidPathWow64 : ComClsidPath32;
+        var path = Environment.Is64BitOperatingSystem ? ComClsidPathWow64 : ComClsidPath32;
 
         // An HKCU key present decides the result alone; HKLM is only read when the HKCU key is
         // absent.
@@ -132,8 +131,7 @@ public sealed class AvayaRegistryHelper : IAvayaRegistryHelper
 
     private bool SetThreadingModel()
     {
-        var is64Bit = Environment.Is64BitOperatingSystem;
-        var path = is64Bit ? ComClsidPathWow64 : ComClsidPath32;
+        var path = Environment.Is64BitOperatingSystem ? ComClsidPathWow64 : ComClsidPath32;
 
         _logger.LogDebug("Setting ThreadingModel at HKCU\\{Path}", path);
 

@@ -5,15 +5,15 @@ namespace AvayaOneXAgentProxy.ComInterop;
 /// </summary>
 public enum AvayaEventType
 {
-    /// <summary>
-    /// Updated is never raised by AvayaComClient, because SessionUpdatedEvent is dropped by the
-    /// sink.
-    /// </summary>
     Established,
     Incoming,
     Mute,
     Created,
     Ended,
+    /// <summary>
+    /// Updated is never raised by AvayaComClient, because SessionUpdatedEvent is dropped by the
+    /// sink.
+    /// </summary>
     Updated,
     Unheld,
     Held
